@@ -4,6 +4,7 @@
  * install stores the returned path in _installed, and that turns the same main button into a
  * launcher for the installed copy. On failure the options come back so the user can try again.
  */
+using System.IO;
 using System.Windows;
 using ConvoyLauncher.Core;
 

@@ -4,6 +4,9 @@ using ConvoyLauncher.Core;
 
 namespace ConvoyLauncher;
 
+/// <summary>Anzeigezustand einer Zeile der Mod-Liste.</summary>
+public enum RowState { Idle, Todo, Busy, Ok, Error }
+
 /// <summary>Eine Zeile der Konvoi-Mod-Liste im Tab Mods.</summary>
 public class ModRow : System.ComponentModel.INotifyPropertyChanged
 {

@@ -12,7 +12,7 @@ namespace ConvoyLauncher.Core;
 /// </summary>
 public static class GameConfig
 {
-    public static string Path => System.IO.Path.Combine(ATSPaths.Root, "config.cfg");
+    public static string Path => System.IO.Path.Combine(Ets2Paths.Root, "config.cfg");
 
     /// <summary>What this launch wants in config.cfg, player limit applied.</summary>
     public static Dictionary<string, string> Wanted(int? maxPlayers)

@@ -8,7 +8,7 @@ namespace ConvoyLauncher.Core;
 public static class InstalledMods
 {
     static readonly object Lock = new();
-    static string FilePath => Path.Combine(ATSPaths.DataDir, "installed.json");
+    static string FilePath => Path.Combine(Ets2Paths.DataDir, "installed.json");
 
     public static HashSet<string> Load()
     {
@@ -50,6 +50,6 @@ public static class InstalledMods
         // Only entries that are bare file names count: "sub\x.scs" gives GetFileName "x.scs",
         // differs, and is skipped, so deletion stays inside the mod folder.
         return Load().Where(f => !needed.Contains(f) && string.Equals(Path.GetFileName(f), f, StringComparison.Ordinal))
-            .Select(f => new FileInfo(Path.Combine(ATSPaths.ModDir, f))).Where(fi => fi.Exists).ToList();
+            .Select(f => new FileInfo(Path.Combine(Ets2Paths.ModDir, f))).Where(fi => fi.Exists).ToList();
     }
 }

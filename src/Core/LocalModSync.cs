@@ -15,7 +15,7 @@ public class LocalModSync(HttpClient http)
     /// GetFileName strips any directory from the manifest entry, so the target always lies directly
     /// in the mod folder.
     /// </summary>
-    public string TargetPath(ManifestMod m) => Path.Combine(ATSPaths.ModDir, Path.GetFileName(m.FileName));
+    public string TargetPath(ManifestMod m) => Path.Combine(Ets2Paths.ModDir, Path.GetFileName(m.FileName));
 
     public async Task<bool> IsUpToDateAsync(ManifestMod m, IProgress<double>? progress = null, CancellationToken ct = default)
     {
@@ -50,7 +50,7 @@ public class LocalModSync(HttpClient http)
     {
         if (string.IsNullOrEmpty(m.Url))
             throw new InvalidOperationException("Keine Quelle fuer '" + m.Name + "' im Manifest.");
-        Directory.CreateDirectory(ATSPaths.ModDir);
+        Directory.CreateDirectory(Ets2Paths.ModDir);
         var target = TargetPath(m);
         if (!IsHttp(m.Url))
         {

@@ -117,6 +117,8 @@ public class GameSettings
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? PluginDir { get; set; }
 }
 
+public enum SiiFormat { Text, Binary, Encrypted, Unknown }
+
 /// <summary>
 /// Liest <c>.sii</c>-Dateien: Text (<c>SiiN</c>), verschluesselt (<c>ScsC</c>) oder binaer (<c>BSII</c>).
 /// </summary>
