@@ -52,5 +52,5 @@ public static class ProfileEditor
         File.WriteAllText(profile.SiiPath, updated, new UTF8Encoding(false));
     }
 
-    private static readonly Regex ActiveModsLine = new(@"^[ \t]*active_mods(\[\d+\])?:.*$", RegexOptions.Multiline);
+    private static readonly Regex ActiveModsLine = new(@"^[ \t]*active_mods(\[\d+\])?:[^\r\n]*", RegexOptions.Multiline);
 }
