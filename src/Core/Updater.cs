@@ -13,9 +13,9 @@ public static class Updater
 
     public static string CurrentText => Current.ToString(3);
 
-    /// <summary>Ist diese Version neuer als die laufende? Verglichen wird Zahl für Zahl; eine unlesbare Version ist nie neuer.</summary>
-    public static bool IsNewer(string? version) =>
-        Version.TryParse(version, out var v) && Full(v) > Full(Current);
+    /// <summary>Ist diese Version neuer als die laufende (oder <c>than</c>)? Verglichen wird Zahl für Zahl; eine unlesbare Version ist nie neuer.</summary>
+    public static bool IsNewer(string? version, Version? than = null) =>
+        Version.TryParse(version, out var v) && Full(v) > Full(than ?? Current);
 
     /// <summary>Fehlende Stellen zählen als 0, damit "0.1.0" gleich 0.1.0.0 ist.</summary>
     private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
