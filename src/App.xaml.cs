@@ -90,7 +90,12 @@ public partial class App : Application
             }
             catch (Exception) { /* Der Bericht ist eine Zugabe – die Meldung unten zählt. */ }
         }
-        Dispatcher.Invoke(() => DialogWindow.Show(MainWindow is { IsVisible: true } w ? w : null,
-            "Unerwarteter Fehler", ex.Message, DialogKind.Error));
+        Dispatcher.Invoke(() =>
+        {
+            var open = MainWindow is { IsVisible: true } w ? w : null;
+            DialogWindow.Show(open, "Unerwarteter Fehler", ex.Message, DialogKind.Error);
+            // Ohne offenes Fenster (Fehler beim Start) bliebe sonst ein unsichtbarer Prozess zurück.
+            if (open is null) Shutdown(1);
+        });
     }
 }

@@ -52,9 +52,10 @@ public class JoinHelperWindow : Window
         // ShowActivated false keeps the helper from taking focus away from the game being
         // launched.
         Topmost = true; ShowActivated = false;
-        // FindResource throws if a key is missing, so the application resources must define Font,
+        // FindResource throws if a key is missing, so the application resources must define Font, Fg,
         // Fg2, Cyan, Grad, Muted, Surface, Surface2, Line and Line2.
         FontFamily = (System.Windows.Media.FontFamily)Application.Current.FindResource("Font");
+        Foreground = (Brush)Application.Current.FindResource("Fg");
         var fg2 = (Brush)Application.Current.FindResource("Fg2");
 
         var panel = new StackPanel { Width = 330 };

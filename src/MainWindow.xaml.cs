@@ -92,6 +92,10 @@ public partial class MainWindow : Window
 
     public void Status(string text) => StatusText.Text = text;
 
+    /// <summary>Fehler, die eine Datei, ein Download oder das Panel melden: angezeigt statt abgestürzt.</summary>
+    private static bool IsFileError(Exception ex) => ex is IOException or InvalidDataException or HttpRequestException
+        or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException or System.ComponentModel.Win32Exception;
+
     private void Say(string title, string message, DialogKind kind = DialogKind.Info) => DialogWindow.Show(this, title, message, kind);
 
     /// <summary>Fortschritt 0–1 aus beliebigem Thread auf den Balken.</summary>
@@ -153,7 +157,7 @@ public partial class MainWindow : Window
             PanelKeyBox.Text = entered;
             await ConnectAsync();
         }
-        catch (Exception ex) when (ex is PanelException or ArgumentException)
+        catch (Exception ex) when (IsFileError(ex))
         {
             _panel = null;
             PanelNameText.Text = "Panel nicht verbunden";
@@ -266,7 +270,9 @@ public partial class MainWindow : Window
             await Parallel.ForEachAsync(local, parallel, async (r, ct) =>
             {
                 Dispatcher.Invoke(() => r.Set("prüfe …", RowState.Busy));
-                var ok = await _mods.IsUpToDateAsync(r.Mod!, new SyncProgress<double>(v => r.Progress = v), ct);
+                bool ok;
+                try { ok = await _mods.IsUpToDateAsync(r.Mod!, new SyncProgress<double>(v => r.Progress = v), ct); }
+                catch (Exception ex) when (IsFileError(ex)) { ok = false; }
                 Dispatcher.Invoke(() => { if (ok) r.SetFileState(FileState.Ok); else r.Set("wartet …", RowState.Todo); });
                 if (!ok) todo.Add(r);
             });
@@ -289,7 +295,7 @@ public partial class MainWindow : Window
                         }), ct);
                         Dispatcher.Invoke(() => r.SetFileState(FileState.Ok));
                     }
-                    catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidOperationException or UnauthorizedAccessException)
+                    catch (Exception ex) when (IsFileError(ex))
                     {
                         Interlocked.Increment(ref failed);
                         Dispatcher.Invoke(() => r.SetFileState(FileState.Missing, "✕ " + ex.Message));
@@ -299,28 +305,28 @@ public partial class MainWindow : Window
 
             // Plugins: nur die veralteten, in einem Schritt.
             var pluginRows = _rows.Where(r => r.Plugin != null).ToList();
-            var plugins = new List<ManifestPlugin>();
-            foreach (var r in pluginRows)
-                if (!await _plugins.IsUpToDateAsync(r.Plugin!, CancellationToken.None)) { plugins.Add(r.Plugin!); r.Set("lädt …", RowState.Busy); }
-            if (plugins.Count > 0)
+            try
             {
-                Status("Installiere Plugins …");
-                try
+                var plugins = new List<ManifestPlugin>();
+                foreach (var r in pluginRows)
+                    if (!await _plugins.IsUpToDateAsync(r.Plugin!, CancellationToken.None)) { plugins.Add(r.Plugin!); r.Set("lädt …", RowState.Busy); }
+                if (plugins.Count > 0)
                 {
-                    using var meter = new TransferMeter(plugins.Sum(p => p.Size ?? 0), this);
-                    await _plugins.InstallAsync(plugins, new SyncProgress<long>(meter.Set), CancellationToken.None);
+                    Status("Installiere Plugins …");
+                    using (var meter = new TransferMeter(plugins.Sum(p => p.Size ?? 0), this))
+                        await _plugins.InstallAsync(plugins, new SyncProgress<long>(meter.Set), CancellationToken.None);
                     foreach (var r in pluginRows) r.SetFileState(_plugins.QuickState(r.Plugin!));
+                    _mods.SaveCache();
                 }
-                catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidOperationException or OperationCanceledException)
-                {
-                    failed += plugins.Count;
-                    foreach (var r in pluginRows.Where(r => plugins.Contains(r.Plugin!))) r.SetFileState(FileState.Missing, "✕ " + ex.Message);
-                }
-                _mods.SaveCache();
+            }
+            catch (Exception ex) when (IsFileError(ex))
+            {
+                failed++;
+                Status(ex.Message);
+                foreach (var r in pluginRows.Where(r => r.State == RowState.Busy)) r.SetFileState(FileState.Missing, "✕ " + ex.Message);
             }
 
             await RemoveUnusedAsync();
-            RefreshStates();
             ShowTransfer(failed == 0 ? 1 : 0, "");
             Status(failed == 0 ? "Alle Mods und Plugins sind bereit." : $"{failed} Datei(en) konnten nicht geladen werden – siehe Liste.");
             return failed == 0;
@@ -338,12 +344,12 @@ public partial class MainWindow : Window
         foreach (var f in InstalledMods.FindUnused(_loaded.Values))
         {
             try { f.Delete(); InstalledMods.Remove(f.Name); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Status($"{f.Name} konnte nicht entfernt werden: {ex.Message}"); }
+            catch (Exception ex) when (IsFileError(ex)) { Status($"{f.Name} konnte nicht entfernt werden: {ex.Message}"); }
         }
         var plugins = InstalledPlugins.FindUnused(_loaded.Values);
         if (plugins.Count == 0) return;
         try { await PluginSync.RemoveAsync(plugins); }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException or OperationCanceledException) { Status(ex.Message); }
+        catch (Exception ex) when (IsFileError(ex)) { Status(ex.Message); }
     }
 
     // ---------- Job 11: Profil ----------
@@ -408,7 +414,7 @@ public partial class MainWindow : Window
             ProfileEditor.Apply(profile, _manifest.Mods);
             GameConfig.Apply(GameConfig.Wanted(_server.MaxPlayers));
         }
-        catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (IsFileError(ex))
         {
             Say("Profil nicht vorbereitet", ex.Message, DialogKind.Error);
             return;
@@ -481,7 +487,7 @@ public partial class MainWindow : Window
         if ((DesktopShortcutBox.IsChecked == true) != Installer.HasDesktopShortcut)
         {
             try { Installer.SetDesktopShortcut(DesktopShortcutBox.IsChecked == true); }
-            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
+            catch (Exception ex) when (IsFileError(ex))
             { Say("Verknüpfung", ex.Message, DialogKind.Error); }
         }
         _settings.Save();
@@ -507,7 +513,7 @@ public partial class MainWindow : Window
             var file = await Task.Run(() => ProfileBackup.Create(game, profile, BarProgress("Sicherung")));
             Status($"Gesichert: {Path.GetFileName(file)}");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("Sicherung fehlgeschlagen", ex.Message, DialogKind.Error); }
+        catch (Exception ex) when (IsFileError(ex)) { Say("Sicherung fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadBackups();
     }
 
@@ -525,7 +531,7 @@ public partial class MainWindow : Window
             Say("Wiederhergestellt", $"„{entry.Title}“ ist wiederhergestellt."
                 + (rolling is null ? "" : $" Der vorherige Stand wurde gesichert als „{Path.GetFileName(rolling)}“."));
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (IsFileError(ex))
         { Say("Wiederherstellen fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadProfiles();
     }
@@ -539,7 +545,7 @@ public partial class MainWindow : Window
             var file = ProfileBackup.Import(Ets2Paths.Game, dlg.FileName);
             Status($"Importiert: {Path.GetFileName(file)}");
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (IsFileError(ex))
         { Say("Import fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadBackups();
     }
@@ -558,7 +564,7 @@ public partial class MainWindow : Window
             var r = ProfileTransfer.Copy(Ets2Paths.Game, from, to, files);
             Say("Kopiert", $"{r.Copied} Datei(en) von „{from.Name}“ nach „{to.Name}“ kopiert.");
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (IsFileError(ex))
         { Say("Kopieren fehlgeschlagen", ex.Message, DialogKind.Error); }
         TransferUndoBtn.IsEnabled = ProfileTransfer.LastBackup(Ets2Paths.Game) != null;
     }
@@ -569,7 +575,7 @@ public partial class MainWindow : Window
         if (ProfileTransfer.LastBackup(game) is not { } backup) { Say("Nichts rückgängig zu machen", "Es gibt keine Sicherung eines Kopierens."); return; }
         if (!DialogWindow.Show(this, "Rückgängig", $"Die Dateien in „{ProfileTransfer.TargetOf(backup)}“ auf den Stand vor dem letzten Kopieren zurücksetzen?", DialogKind.Confirm)) return;
         try { Say("Zurückgesetzt", $"{ProfileTransfer.Restore(game, backup)} Datei(en) zurückgesetzt."); }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (IsFileError(ex))
         { Say("Rückgängig fehlgeschlagen", ex.Message, DialogKind.Error); }
         TransferUndoBtn.IsEnabled = ProfileTransfer.LastBackup(game) != null;
     }
@@ -595,7 +601,7 @@ public partial class MainWindow : Window
                 await Updater.UpdateAsync(App.Http, release, new SyncProgress<long>(meter.Set), CancellationToken.None);
             Application.Current.Shutdown();
         }
-        catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (IsFileError(ex))
         {
             Say("Update fehlgeschlagen", ex.Message, DialogKind.Error);
             UpdateBtn.IsEnabled = true;
