@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         _loading = false;
 
         _updateTimer.Interval = TimeSpan.FromMinutes(Math.Max(1, LauncherConfig.Current.UpdateCheckMinutes));
-        _updateTimer.Tick += async (_, _) => { if (_panel != null) try { CheckUpdate(await _panel.GetInfoAsync()); } catch (PanelException) { } };
+        _updateTimer.Tick += async (_, _) => { if (_panel != null) try { CheckUpdate(await _panel.GetInfoAsync()); } catch (Exception ex) when (Expected(ex)) { } };
         Loaded += async (_, _) => { LoadSettingsTab(); LoadProfiles(); await ConnectAsync(); };
     }
 
@@ -92,9 +92,9 @@ public partial class MainWindow : Window
 
     public void Status(string text) => StatusText.Text = text;
 
-    /// <summary>Fehler, die eine Datei, ein Download oder das Panel melden: angezeigt statt abgestürzt.</summary>
-    private static bool IsFileError(Exception ex) => ex is IOException or InvalidDataException or HttpRequestException
-        or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException or System.ComponentModel.Win32Exception;
+    /// <summary>Fehler, die das Panel, eine Datei oder ein Download melden: angezeigt statt abgestürzt.</summary>
+    private static bool Expected(Exception ex) => ex is PanelException or IOException or InvalidDataException or HttpRequestException
+        or ArgumentException or FormatException or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException or System.ComponentModel.Win32Exception;
 
     private void Say(string title, string message, DialogKind kind = DialogKind.Info) => DialogWindow.Show(this, title, message, kind);
 
@@ -149,20 +149,26 @@ public partial class MainWindow : Window
         catch (PanelException ex) when (ex.RequiresKey)
         {
             _panel = null;
-            PanelNameText.Text = ex.Message;
-            var entered = DialogWindow.Ask(this, "Zugangsschlüssel", ex.Message + "\nBitte den Zugangsschlüssel des Panels eingeben:");
-            if (string.IsNullOrWhiteSpace(entered)) { Status(ex.Message); return; }
-            _settings.LauncherKey = entered;
-            _settings.Save();
-            PanelKeyBox.Text = entered;
-            await ConnectAsync();
+            await AskKeyAsync(ex);
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         {
             _panel = null;
             PanelNameText.Text = "Panel nicht verbunden";
             Status(ex.Message);
         }
+    }
+
+    /// <summary>Das Panel will einen (anderen) Schlüssel: erfragen, speichern und neu verbinden.</summary>
+    private async Task AskKeyAsync(PanelException ex)
+    {
+        PanelNameText.Text = ex.Message;
+        var entered = DialogWindow.Ask(this, "Zugangsschlüssel", ex.Message + "\nBitte den Zugangsschlüssel des Panels eingeben:");
+        if (string.IsNullOrWhiteSpace(entered)) { Status(ex.Message); return; }
+        _settings.LauncherKey = entered;
+        _settings.Save();
+        PanelKeyBox.Text = entered;
+        await ConnectAsync();
     }
 
     private async Task LoadServersAsync()
@@ -180,7 +186,8 @@ public partial class MainWindow : Window
             Status(servers.Count == 0 ? $"Das Panel hat keinen Server für {Ets2Paths.Game.Short}." : $"{servers.Count} Server geladen.");
             await SelectServerAsync(ServerList.SelectedItem as PanelServer);
         }
-        catch (PanelException ex) { _loading = false; Status(ex.Message); }
+        catch (PanelException ex) when (ex.RequiresKey) { _loading = false; await AskKeyAsync(ex); }
+        catch (Exception ex) when (Expected(ex)) { _loading = false; Status(ex.Message); }
     }
 
     private async void Server_Changed(object sender, SelectionChangedEventArgs e)
@@ -211,7 +218,8 @@ public partial class MainWindow : Window
             RefreshStates();
             Status($"{server.Name}: {manifest.Mods.Count} Mods, {manifest.Plugins.Count} Plugins.");
         }
-        catch (PanelException ex) { Status(ex.Message); }
+        catch (PanelException ex) when (ex.RequiresKey) { await AskKeyAsync(ex); return; }
+        catch (Exception ex) when (Expected(ex)) { Status(ex.Message); }
         ShowProfileState();
     }
 
@@ -272,7 +280,7 @@ public partial class MainWindow : Window
                 Dispatcher.Invoke(() => r.Set("prüfe …", RowState.Busy));
                 bool ok;
                 try { ok = await _mods.IsUpToDateAsync(r.Mod!, new SyncProgress<double>(v => r.Progress = v), ct); }
-                catch (Exception ex) when (IsFileError(ex)) { ok = false; }
+                catch (Exception ex) when (Expected(ex)) { ok = false; }
                 Dispatcher.Invoke(() => { if (ok) r.SetFileState(FileState.Ok); else r.Set("wartet …", RowState.Todo); });
                 if (!ok) todo.Add(r);
             });
@@ -295,7 +303,7 @@ public partial class MainWindow : Window
                         }), ct);
                         Dispatcher.Invoke(() => r.SetFileState(FileState.Ok));
                     }
-                    catch (Exception ex) when (IsFileError(ex))
+                    catch (Exception ex) when (Expected(ex))
                     {
                         Interlocked.Increment(ref failed);
                         Dispatcher.Invoke(() => r.SetFileState(FileState.Missing, "✕ " + ex.Message));
@@ -309,7 +317,8 @@ public partial class MainWindow : Window
             {
                 var plugins = new List<ManifestPlugin>();
                 foreach (var r in pluginRows)
-                    if (!await _plugins.IsUpToDateAsync(r.Plugin!, CancellationToken.None)) { plugins.Add(r.Plugin!); r.Set("lädt …", RowState.Busy); }
+                    if (await _plugins.IsUpToDateAsync(r.Plugin!, CancellationToken.None)) r.SetFileState(FileState.Ok);
+                    else { plugins.Add(r.Plugin!); r.Set("lädt …", RowState.Busy); }
                 if (plugins.Count > 0)
                 {
                     Status("Installiere Plugins …");
@@ -319,7 +328,7 @@ public partial class MainWindow : Window
                     _mods.SaveCache();
                 }
             }
-            catch (Exception ex) when (IsFileError(ex))
+            catch (Exception ex) when (Expected(ex))
             {
                 failed++;
                 Status(ex.Message);
@@ -344,12 +353,12 @@ public partial class MainWindow : Window
         foreach (var f in InstalledMods.FindUnused(_loaded.Values))
         {
             try { f.Delete(); InstalledMods.Remove(f.Name); }
-            catch (Exception ex) when (IsFileError(ex)) { Status($"{f.Name} konnte nicht entfernt werden: {ex.Message}"); }
+            catch (Exception ex) when (Expected(ex)) { Status($"{f.Name} konnte nicht entfernt werden: {ex.Message}"); }
         }
         var plugins = InstalledPlugins.FindUnused(_loaded.Values);
         if (plugins.Count == 0) return;
         try { await PluginSync.RemoveAsync(plugins); }
-        catch (Exception ex) when (IsFileError(ex)) { Status(ex.Message); }
+        catch (Exception ex) when (Expected(ex)) { Status(ex.Message); }
     }
 
     // ---------- Job 11: Profil ----------
@@ -414,7 +423,7 @@ public partial class MainWindow : Window
             ProfileEditor.Apply(profile, _manifest.Mods);
             GameConfig.Apply(GameConfig.Wanted(_server.MaxPlayers));
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         {
             Say("Profil nicht vorbereitet", ex.Message, DialogKind.Error);
             return;
@@ -449,7 +458,7 @@ public partial class MainWindow : Window
             var result = await _panel.SendReportAsync(report);
             Say("Bericht gesendet", $"Der Admin hat deinen Bericht. Nenne ihm die Nummer {result?.Id}.");
         }
-        catch (PanelException ex) { Say("Bericht nicht gesendet", ex.Message, DialogKind.Error); }
+        catch (Exception ex) when (Expected(ex)) { Say("Bericht nicht gesendet", ex.Message, DialogKind.Error); }
     }
 
     // ---------- Job 14: Einstellungen ----------
@@ -487,7 +496,7 @@ public partial class MainWindow : Window
         if ((DesktopShortcutBox.IsChecked == true) != Installer.HasDesktopShortcut)
         {
             try { Installer.SetDesktopShortcut(DesktopShortcutBox.IsChecked == true); }
-            catch (Exception ex) when (IsFileError(ex))
+            catch (Exception ex) when (Expected(ex))
             { Say("Verknüpfung", ex.Message, DialogKind.Error); }
         }
         _settings.Save();
@@ -513,7 +522,7 @@ public partial class MainWindow : Window
             var file = await Task.Run(() => ProfileBackup.Create(game, profile, BarProgress("Sicherung")));
             Status($"Gesichert: {Path.GetFileName(file)}");
         }
-        catch (Exception ex) when (IsFileError(ex)) { Say("Sicherung fehlgeschlagen", ex.Message, DialogKind.Error); }
+        catch (Exception ex) when (Expected(ex)) { Say("Sicherung fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadBackups();
     }
 
@@ -531,7 +540,7 @@ public partial class MainWindow : Window
             Say("Wiederhergestellt", $"„{entry.Title}“ ist wiederhergestellt."
                 + (rolling is null ? "" : $" Der vorherige Stand wurde gesichert als „{Path.GetFileName(rolling)}“."));
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         { Say("Wiederherstellen fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadProfiles();
     }
@@ -545,7 +554,7 @@ public partial class MainWindow : Window
             var file = ProfileBackup.Import(Ets2Paths.Game, dlg.FileName);
             Status($"Importiert: {Path.GetFileName(file)}");
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         { Say("Import fehlgeschlagen", ex.Message, DialogKind.Error); }
         LoadBackups();
     }
@@ -564,7 +573,7 @@ public partial class MainWindow : Window
             var r = ProfileTransfer.Copy(Ets2Paths.Game, from, to, files);
             Say("Kopiert", $"{r.Copied} Datei(en) von „{from.Name}“ nach „{to.Name}“ kopiert.");
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         { Say("Kopieren fehlgeschlagen", ex.Message, DialogKind.Error); }
         TransferUndoBtn.IsEnabled = ProfileTransfer.LastBackup(Ets2Paths.Game) != null;
     }
@@ -575,7 +584,7 @@ public partial class MainWindow : Window
         if (ProfileTransfer.LastBackup(game) is not { } backup) { Say("Nichts rückgängig zu machen", "Es gibt keine Sicherung eines Kopierens."); return; }
         if (!DialogWindow.Show(this, "Rückgängig", $"Die Dateien in „{ProfileTransfer.TargetOf(backup)}“ auf den Stand vor dem letzten Kopieren zurücksetzen?", DialogKind.Confirm)) return;
         try { Say("Zurückgesetzt", $"{ProfileTransfer.Restore(game, backup)} Datei(en) zurückgesetzt."); }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         { Say("Rückgängig fehlgeschlagen", ex.Message, DialogKind.Error); }
         TransferUndoBtn.IsEnabled = ProfileTransfer.LastBackup(game) != null;
     }
@@ -601,7 +610,7 @@ public partial class MainWindow : Window
                 await Updater.UpdateAsync(App.Http, release, new SyncProgress<long>(meter.Set), CancellationToken.None);
             Application.Current.Shutdown();
         }
-        catch (Exception ex) when (IsFileError(ex))
+        catch (Exception ex) when (Expected(ex))
         {
             Say("Update fehlgeschlagen", ex.Message, DialogKind.Error);
             UpdateBtn.IsEnabled = true;
