@@ -75,13 +75,12 @@ public partial class App : Application
 
     private void Crash(Exception ex)
     {
-        var cfg = LauncherConfig.Current;
-        var url = cfg.AllowPanelChange && !string.IsNullOrWhiteSpace(_settings?.PanelUrl) ? _settings!.PanelUrl : cfg.PanelUrl;
+        var (url, key) = ConvoyLauncher.MainWindow.PanelAddress(_settings);
         if (!string.IsNullOrWhiteSpace(url))
         {
             try
             {
-                var panel = new PanelClient(Http, url, _settings?.LauncherKey is { Length: > 0 } k ? k : cfg.LauncherKey ?? "");
+                var panel = new PanelClient(Http, url, key ?? "");
                 Task.Run(() => panel.SendReportAsync(new
                 {
                     kind = "crash", name = _settings?.ReportName, launcher = Updater.CurrentText, game = Ets2Paths.Game.Id,

@@ -117,13 +117,15 @@ public partial class MainWindow : Window
     // ---------- Job 7 und 8: Panel und Server ----------
 
     /// <summary>Panel aus launcher.config.json; die Einstellungen übersteuern es nur, wo AllowPanelChange das erlaubt.</summary>
-    private (string? Url, string? Key) PanelAddress()
+    internal static (string? Url, string? Key) PanelAddress(Settings? settings)
     {
         var cfg = LauncherConfig.Current;
-        var url = cfg.AllowPanelChange && !string.IsNullOrWhiteSpace(_settings.PanelUrl) ? _settings.PanelUrl : cfg.PanelUrl;
-        var key = !string.IsNullOrWhiteSpace(_settings.LauncherKey) ? _settings.LauncherKey : cfg.LauncherKey;
+        var url = cfg.AllowPanelChange && !string.IsNullOrWhiteSpace(settings?.PanelUrl) ? settings.PanelUrl : cfg.PanelUrl;
+        var key = !string.IsNullOrWhiteSpace(settings?.LauncherKey) ? settings.LauncherKey : cfg.LauncherKey;
         return (url, key);
     }
+
+    private (string? Url, string? Key) PanelAddress() => PanelAddress(_settings);
 
     private async Task ConnectAsync()
     {
