@@ -132,7 +132,8 @@ public static class ATSPaths
             })
                 try
                 {
-                    if (hive.OpenSubKey(key)?.GetValue(value) is string s && Directory.Exists(s))
+                    using var k = hive.OpenSubKey(key);
+                    if (k?.GetValue(value) is string s && Directory.Exists(s))
                         return Path.GetFullPath(s.Replace('/', '\\'));
                 }
                 catch { }

@@ -166,7 +166,8 @@ public static class Ets2Paths
             {
                 try
                 {
-                    if (hive.OpenSubKey(key)?.GetValue(value) is string p && Directory.Exists(p))
+                    using var k = hive.OpenSubKey(key);
+                    if (k?.GetValue(value) is string p && Directory.Exists(p))
                         return Path.GetFullPath(p.Replace('/', '\\'));
                 }
                 catch { }

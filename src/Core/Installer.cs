@@ -30,7 +30,7 @@ public static class Installer
     public static bool IsSetupExe => Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "")
         .Contains("setup", StringComparison.OrdinalIgnoreCase);
     public static string? InstalledDir { get {
-        try { return Registry.CurrentUser.OpenSubKey(UninstallKey)?.GetValue("InstallLocation") as string; }
+        try { using var k = Registry.CurrentUser.OpenSubKey(UninstallKey); return k?.GetValue("InstallLocation") as string; }
         catch { return null; } } }
     /// <summary>
     /// True only for the copy at the registered location. Another copy elsewhere counts as not

@@ -168,11 +168,15 @@ public class PluginSync(HttpClient http, HashCache cache)
             throw new OperationCanceledException("Die Plugins brauchen Admin-Rechte, weil das Spiel unter „Programme“ liegt. Die Abfrage wurde abgelehnt.");
         }
         if (p is null) throw new InvalidOperationException("Kopieren mit Admin-Rechten konnte nicht gestartet werden.");
-        await p.WaitForExitAsync();
-        // The elevated process reports failure only through its exit code. Any nonzero code counts
-        // as failed.
-        if (p.ExitCode != 0)
-            throw new IOException("Die Plugins konnten nicht in den Spielordner kopiert werden. Läuft ATS noch?");
+        // Disposed once its exit code is read, so the process handle is released.
+        using (p)
+        {
+            await p.WaitForExitAsync();
+            // The elevated process reports failure only through its exit code. Any nonzero code
+            // counts as failed.
+            if (p.ExitCode != 0)
+                throw new IOException("Die Plugins konnten nicht in den Spielordner kopiert werden. Läuft ATS noch?");
+        }
     }
 
     /// <summary>

@@ -222,10 +222,13 @@ public class PluginSync(HttpClient http, HashCache cache)
             "Kopieren mit Admin-Rechten konnte nicht gestartet werden.");
 
         // The caller continues only once the helper has finished, and its exit code is the only
-        // result checked.
-        await proc.WaitForExitAsync();
-        if (proc.ExitCode != 0) throw new IOException(
-            "Die Plugins konnten nicht in den Spielordner kopiert werden. Läuft ETS2 noch?");
+        // result checked; then the process handle is released.
+        using (proc)
+        {
+            await proc.WaitForExitAsync();
+            if (proc.ExitCode != 0) throw new IOException(
+                "Die Plugins konnten nicht in den Spielordner kopiert werden. Läuft ETS2 noch?");
+        }
     }
 
     /// <summary>Anführungszeichen-Wrapper für den Admin-Helfer — ohne abschließenden Backslash.</summary>
