@@ -10,10 +10,11 @@ public static class InstalledMods
     static readonly object Lock = new();
     static string FilePath => Path.Combine(Ets2Paths.DataDir, "installed.json");
 
-    public static HashSet<string> Load()
+    public static HashSet<string> Load(bool forChange = false)
     {
         // Monitor locks are reentrant, so Change can call Load while already holding the lock. A
-        // missing, unreadable or malformed file yields an empty set instead of an exception.
+        // missing, unreadable or malformed file yields an empty set instead of an exception; for
+        // Change it is first kept as .defekt, and when even that copy fails, the change fails.
         lock (Lock)
         try
         {
@@ -21,7 +22,8 @@ public static class InstalledMods
                 return new HashSet<string>(System.Text.Json.JsonSerializer.Deserialize<List<string>>(
                     File.ReadAllText(FilePath)) ?? [], StringComparer.OrdinalIgnoreCase);
         }
-        catch { }
+        catch when (!forChange) { }
+        catch { File.Copy(FilePath, FilePath + ".defekt", true); }
         return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -35,7 +37,7 @@ public static class InstalledMods
         // ist klein, also ist ein globaler Lock hier akzeptabel.
         lock (Lock)
         {
-            var s = Load();
+            var s = Load(forChange: true);
             change(s);
             // Sorted so the stored list is stable and does not churn between writes.
             File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(s.OrderBy(x => x)));

@@ -196,20 +196,21 @@ public static class InstalledPlugins
     private static string FilePath => Path.Combine(ATSPaths.DataDir, "installed_plugins.json");
     private static readonly object Lock = new();
 
-    public static HashSet<string> Load()
+    public static HashSet<string> Load(bool forChange = false)
     {
         lock (Lock)
         {
             try
             {
                 // A missing or unreadable file counts as an empty set, so FindUnused then removes
-                // nothing.
+                // nothing. Before Change writes over an unreadable file, it is kept as .defekt.
                 if (File.Exists(FilePath))
                     return new HashSet<string>(
                         System.Text.Json.JsonSerializer.Deserialize<List<string>>(File.ReadAllText(FilePath)) ?? [],
                         StringComparer.OrdinalIgnoreCase);
             }
-            catch { }
+            catch when (!forChange) { }
+            catch { File.Copy(FilePath, FilePath + ".defekt", true); }
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
     }
@@ -223,7 +224,7 @@ public static class InstalledPlugins
         // Load re-enters the same lock, which is allowed on the same thread.
         lock (Lock)
         {
-            var s = Load();
+            var s = Load(forChange: true);
             change(s);
             // Sorted to keep the file stable.
             File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(s.OrderBy(x => x)));

@@ -249,7 +249,7 @@ public static class InstalledPlugins
     private static string FilePath => Path.Combine(Ets2Paths.DataDir, "installed_plugins.json");
 
     /// <summary>Gespeicherte Launcher-Plugins — jede Änderung persistiert.</summary>
-    public static HashSet<string> Load()
+    public static HashSet<string> Load(bool forChange = false)
     {
         // Each call rereads the file and returns a new set, so callers may change it without
         // touching the stored list.
@@ -263,7 +263,10 @@ public static class InstalledPlugins
                         File.ReadAllText(FilePath)) ?? [],
                         StringComparer.OrdinalIgnoreCase);
             }
-            catch { /* korrupt — leer starten */ }
+            catch when (!forChange) { /* korrupt — leer starten */ }
+            // Before Change writes over it, an unreadable file is kept as .defekt; when even that
+            // copy fails, the change fails and the file stays as it is.
+            catch { File.Copy(FilePath, FilePath + ".defekt", true); }
             // A missing or unreadable file yields an empty set, so no plugin counts as
             // launcher-installed.
             return new(StringComparer.OrdinalIgnoreCase);
@@ -278,7 +281,7 @@ public static class InstalledPlugins
         lock (Lock)
         {
             // Load takes the same lock again, which a monitor lock allows on the same thread.
-            var set = Load();
+            var set = Load(forChange: true);
             change(set);
             // Sorted before writing so the file content does not depend on set order.
             File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(

@@ -46,7 +46,9 @@ public class Settings
     {
         Settings s;
         try { s = System.Text.Json.JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new(); }
-        catch { s = new(); }
+        catch (FileNotFoundException) { s = new(); }
+        // Eine vorhandene, aber unlesbare Datei bleibt als settings.json.defekt erhalten, bevor die Standardwerte sie ueberschreiben; laesst sie sich nicht kopieren, scheitert der Start mit der Meldung.
+        catch (Exception) { File.Copy(FilePath, FilePath + ".defekt", true); s = new(); }
 
         s.ParallelDownloads = Math.Clamp(s.ParallelDownloads, 1, 8);
 

@@ -37,10 +37,13 @@ public class Settings
         Settings s;
         try
         {
-            // A missing or broken file falls back to defaults instead of failing start-up.
+            // A missing or broken file falls back to defaults instead of failing start-up. A broken
+            // one is first kept as settings.json.defekt, so the next Save does not lose it; only when
+            // even that copy fails does start-up fail.
             s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings();
         }
-        catch { s = new Settings(); }
+        catch (FileNotFoundException) { s = new Settings(); }
+        catch (Exception) { File.Copy(FilePath, FilePath + ".defekt", true); s = new Settings(); }
         // A hand-edited value is forced into range, so 0 becomes 1 and 50 becomes 8.
         s.ParallelDownloads = Math.Clamp(s.ParallelDownloads, 1, 8);
         s.ApplyPaths();
