@@ -80,7 +80,7 @@ public class JoinHelperWindow : Window
         // Builds three or four steps. With both a session ID and a password they are: load
         // profile, paste ID, enter password, join.
         var steps = new List<string> { $"Profil „{profileName}“ laden" };
-        steps.Add(sessionId != null ? "Convoy → Server suchen → Session-ID mit Strg+V einfügen"
+        steps.Add(!string.IsNullOrEmpty(sessionId) ? "Convoy → Server suchen → Session-ID mit Strg+V einfügen"
                                     : $"Convoy → Server suchen → „{serverName}“ wählen");
         if (!string.IsNullOrEmpty(password)) steps.Add("Passwort eingeben (oben kopieren)");
         steps.Add("Beitreten – viel Spaß!");

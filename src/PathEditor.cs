@@ -65,7 +65,7 @@ internal sealed class PathEditor(string label, Func<string, string?> hint, Func<
             if (dialog.ShowDialog(owner) == true) _box.Text = dialog.FolderName;
         }));
         buttons.Children.Add(IconButton(owner, "IcRefresh", "Automatisch erkennen", (_, _) =>
-        { _auto = auto(); _box.Text = _auto; }));
+        { _auto = auto() ?? ""; _box.Text = _auto; }));
         buttons.Children.Add(IconButton(owner, "IcExternal", "Im Explorer öffnen", (_, _) => MainWindow.OpenFolder(Effective)));
         Grid.SetRow(buttons, 1);
         Grid.SetColumn(buttons, 1);
@@ -92,7 +92,8 @@ internal sealed class PathEditor(string label, Func<string, string?> hint, Func<
 
     public void Load()
     {
-        _auto = auto();
+        // Nothing detected counts as "", so IsAuto can compare against it.
+        _auto = auto() ?? "";
         // A stored override wins; with none, the detected path is shown, and it counts as
         // automatic.
         _box.Text = get() ?? _auto;
