@@ -102,7 +102,7 @@ public partial class MainWindow : Window
     private IProgress<double> BarProgress(string text) =>
         new SyncProgress<double>(v => Dispatcher.BeginInvoke(() => ShowTransfer(v, $"{text} {v:P0}")));
 
-    // ---------- Job 6: Spiel ----------
+    // ---------- Spiel ----------
 
     private async void Game_Changed(object sender, SelectionChangedEventArgs e)
     {
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         await LoadServersAsync();
     }
 
-    // ---------- Job 7 und 8: Panel und Server ----------
+    // ---------- Panel und Server ----------
 
     /// <summary>Panel aus launcher.config.json; die Einstellungen übersteuern es nur, wo AllowPanelChange das erlaubt.</summary>
     internal static (string? Url, string? Key) PanelAddress(Settings? settings)
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
 
     private async void Reload_Click(object sender, RoutedEventArgs e) => await ConnectAsync();
 
-    // ---------- Job 9: Mod-Liste ----------
+    // ---------- Mod-Liste ----------
 
     private async Task SelectServerAsync(PanelServer? server)
     {
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 
-    // ---------- Job 10: Synchronisieren ----------
+    // ---------- Synchronisieren ----------
 
     private async void Sync_Click(object sender, RoutedEventArgs e) => await SyncAsync();
 
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         catch (Exception ex) when (Expected(ex)) { Status(ex.Message); }
     }
 
-    // ---------- Job 11: Profil ----------
+    // ---------- Profil ----------
 
     private void LoadProfiles()
     {
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
         return string.Join(" ", parts) + " „Spielen“ setzt die Liste passend.";
     }
 
-    // ---------- Job 12: Spielen ----------
+    // ---------- Spielen ----------
 
     private async void Play_Click(object sender, RoutedEventArgs e)
     {
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         if (_settings.CloseAfterLaunch) Close();
     }
 
-    // ---------- Job 13: „Ich komme nicht rein“ ----------
+    // ---------- „Ich komme nicht rein“ ----------
 
     private async void Report_Click(object sender, RoutedEventArgs e)
     {
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
         catch (Exception ex) when (Expected(ex)) { Say("Bericht nicht gesendet", ex.Message, DialogKind.Error); }
     }
 
-    // ---------- Job 14: Einstellungen ----------
+    // ---------- Einstellungen ----------
 
     private void LoadSettingsTab()
     {
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
         else { RefreshStates(); ShowProfileState(); }
     }
 
-    // ---------- Job 15: Profil-Sicherungen ----------
+    // ---------- Profil-Sicherungen ----------
 
     private void LoadBackups() => BackupList.ItemsSource = ProfileBackup.List(Ets2Paths.Game);
 
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
 
     private void BackupFolder_Click(object sender, RoutedEventArgs e) => OpenFolder(ProfileBackup.DirFor(Ets2Paths.Game));
 
-    // ---------- Job 16: Einstellungen übertragen ----------
+    // ---------- Einstellungen übertragen ----------
 
     private void TransferCopy_Click(object sender, RoutedEventArgs e)
     {
@@ -591,7 +591,7 @@ public partial class MainWindow : Window
         TransferUndoBtn.IsEnabled = ProfileTransfer.LastBackup(game) != null;
     }
 
-    // ---------- Job 17: Launcher-Update ----------
+    // ---------- Launcher-Update ----------
 
     private void CheckUpdate(PanelInfo info)
     {
