@@ -54,20 +54,20 @@ public class JoinHelperWindow : Window
         Topmost = true; ShowActivated = false;
         // FindResource throws if a key is missing, so the application resources must define Font, Fg,
         // Fg2, Cyan, Grad, Muted, Surface, Surface2, Line and Line2.
-        FontFamily = (System.Windows.Media.FontFamily)Application.Current.FindResource("Font");
+        FontFamily = (FontFamily)Application.Current.FindResource("Font");
         Foreground = (Brush)Application.Current.FindResource("Fg");
         var fg2 = (Brush)Application.Current.FindResource("Fg2");
 
         var panel = new StackPanel { Width = 330 };
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
-        var x = new System.Windows.Controls.Button { Content = "✕", Width = 28, Height = 28, Padding = new Thickness(0),
+        var x = new Button { Content = "✕", Width = 28, Height = 28, Padding = new Thickness(0),
             FontSize = 12, ToolTip = "Schließen" };
         x.Click += (_, _) => Close();
-        DockPanel.SetDock(x, System.Windows.Controls.Dock.Right);
+        DockPanel.SetDock(x, Dock.Right);
         head.Children.Add(x);
         var titles = new StackPanel();
-        titles.Children.Add(new System.Windows.Controls.TextBlock { Text = "SO TRITTST DU BEI", FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = (Brush)Application.Current.FindResource("Cyan") });
-        titles.Children.Add(new System.Windows.Controls.TextBlock { Text = serverName, FontSize = 16, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis });
+        titles.Children.Add(new TextBlock { Text = "SO TRITTST DU BEI", FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = (Brush)Application.Current.FindResource("Cyan") });
+        titles.Children.Add(new TextBlock { Text = serverName, FontSize = 16, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis });
         head.Children.Add(titles);
         panel.Children.Add(head);
 
@@ -89,21 +89,21 @@ public class JoinHelperWindow : Window
         {
             var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
             // The badge shows n and then increments it, so the steps are numbered from 1.
-            var badge = new System.Windows.Controls.Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
+            var badge = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
                 Margin = new Thickness(0, 0, 10, 0), Background = (Brush)Application.Current.FindResource("Grad"),
-                VerticalAlignment = VerticalAlignment.Top, Child = new System.Windows.Controls.TextBlock {
+                VerticalAlignment = VerticalAlignment.Top, Child = new TextBlock {
                     Text = (n++).ToString(), FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Brushes.White,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+                    HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
             row.Children.Add(badge);
-            row.Children.Add(new System.Windows.Controls.TextBlock { Text = step, FontSize = 13, TextWrapping = TextWrapping.Wrap,
+            row.Children.Add(new TextBlock { Text = step, FontSize = 13, TextWrapping = TextWrapping.Wrap,
                 Foreground = fg2, VerticalAlignment = VerticalAlignment.Center });
             panel.Children.Add(row);
         }
-        panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "Klappt es nicht? Im Launcher „Ich komme nicht rein“ – prüft alles und schickt dem Admin einen Bericht.",
+        panel.Children.Add(new TextBlock { Text = "Klappt es nicht? Im Launcher „Ich komme nicht rein“ – prüft alles und schickt dem Admin einen Bericht.",
             FontSize = 11.5, Foreground = (Brush)Application.Current.FindResource("Muted"), TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 14, 0, 0) });
 
-        var shell = new System.Windows.Controls.Border
+        var shell = new Border
         {
             Margin = new Thickness(20),
             Padding = new Thickness(18, 14, 14, 16),
@@ -141,11 +141,11 @@ public class JoinHelperWindow : Window
     /// </summary>
     private static FrameworkElement CopyRow(string label, string value)
     {
-        var row = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 8, 8, 8),
+        var row = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 8, 8, 8),
             Margin = new Thickness(0, 0, 0, 8), Background = (Brush)Application.Current.FindResource("Surface2"),
             BorderBrush = (Brush)Application.Current.FindResource("Line"), BorderThickness = new Thickness(1) };
         var dock = new DockPanel();
-        var btn = new System.Windows.Controls.Button { Content = "Kopieren", Padding = new Thickness(12, 4, 12, 4), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        var btn = new Button { Content = "Kopieren", Padding = new Thickness(12, 4, 12, 4), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
         btn.Click += (_, _) =>
         {
             // Clipboard.SetText can throw when another process holds the clipboard. The button
@@ -157,12 +157,12 @@ public class JoinHelperWindow : Window
             t.Tick += (_, _) => { btn.Content = "Kopieren"; t.Stop(); };
             t.Start();
         };
-        DockPanel.SetDock(btn, System.Windows.Controls.Dock.Right);
+        DockPanel.SetDock(btn, Dock.Right);
         dock.Children.Add(btn);
         var txt = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        txt.Children.Add(new System.Windows.Controls.TextBlock { Text = label, FontSize = 10, FontWeight = FontWeights.Bold, Foreground = (Brush)Application.Current.FindResource("Muted") });
-        txt.Children.Add(new System.Windows.Controls.TextBlock { Text = value, FontSize = 14, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis,
-            FontFamily = new System.Windows.Media.FontFamily("Cascadia Mono, Consolas"), Foreground = (Brush)Application.Current.FindResource("Cyan") });
+        txt.Children.Add(new TextBlock { Text = label, FontSize = 10, FontWeight = FontWeights.Bold, Foreground = (Brush)Application.Current.FindResource("Muted") });
+        txt.Children.Add(new TextBlock { Text = value, FontSize = 14, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis,
+            FontFamily = new FontFamily("Cascadia Mono, Consolas"), Foreground = (Brush)Application.Current.FindResource("Cyan") });
         dock.Children.Add(txt);
         row.Child = dock;
         return row;

@@ -187,7 +187,7 @@ public static class Ets2Paths
         {
             var vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
             if (File.Exists(vdf))
-                foreach (Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(vdf), "\"path\"\\s+\"([^\"]+)\""))
+                foreach (Match m in Regex.Matches(File.ReadAllText(vdf), "\"path\"\\s+\"([^\"]+)\""))
                 {
                     // Collapses the doubled backslashes stored in the VDF text into single ones.
                     var p = m.Groups[1].Value.Replace("\\\\", "\\");
