@@ -103,7 +103,7 @@ public class JoinHelperWindow : Window
             FontSize = 11.5, Foreground = (Brush)Application.Current.FindResource("Muted"), TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 14, 0, 0) });
 
-        var shell = new Border
+        Content = new Border
         {
             Margin = new Thickness(20),
             Padding = new Thickness(18, 14, 14, 16),
@@ -113,7 +113,6 @@ public class JoinHelperWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 6, Opacity = 0.6, Color = Colors.Black },
             Child = panel
         };
-        Content = shell;
         // DragMove throws unless the left button is pressed, hence the state check.
         MouseLeftButtonDown += (_, e) => { if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed) DragMove(); };
 

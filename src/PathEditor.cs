@@ -47,8 +47,7 @@ internal sealed class PathEditor(string label, Func<string, string?> hint, Func<
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var title = new TextBlock { Text = label, Style = (Style)owner.FindResource("Label") };
-        grid.Children.Add(title);
+        grid.Children.Add(new TextBlock { Text = label, Style = (Style)owner.FindResource("Label") });
 
         _box = new TextBox { VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(12, 9, 12, 9), FontSize = 13.5 };
         // TextChanged also fires when Load or a button sets Text, so those changes get validated

@@ -50,7 +50,7 @@ public static class Installer
     // bei Bedarf in den Zielordner geschrieben.
     public static void EnsureSteamFiles(string? dir = null)
     {
-        var ass = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
         foreach (var name in new[] { "steam_api64.dll", "steam_appid.txt" })
         {
             var dest = Path.Combine(dir ?? AppDir, name);
@@ -59,7 +59,7 @@ public static class Installer
             if (File.Exists(dest)) continue;
             try
             {
-                using var s = ass.GetManifestResourceStream(name);
+                using var s = assembly.GetManifestResourceStream(name);
                 if (s == null) continue;
                 using var f = File.Create(dest);
                 s.CopyTo(f);

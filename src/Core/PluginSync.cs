@@ -112,10 +112,9 @@ public class PluginSync(HttpClient http, HashCache cache)
             // Each plugin's byte count is shifted by the total of earlier plugins: with sizes 100
             // and 50, the second plugin's first 20 bytes report as 120.
             var offset = before;
-            var h = await Downloader.FetchAsync(http, p.Url, Path.Combine(staging, name),
+            hashes[name] = await Downloader.FetchAsync(http, p.Url, Path.Combine(staging, name),
                 p.Size, p.Sha256, p.Name,
                 progress is null ? null : new Progress<long>(b => progress.Report(offset + b)), ct);
-            hashes[name] = h;
             // When the manifest gives no size, the downloaded file's actual length feeds the
             // offset instead.
             before += p.Size ?? new FileInfo(Path.Combine(staging, name)).Length;

@@ -48,8 +48,7 @@ public static class ProfileEditor
         var bak = profile.SiiPath + ".convoybak";
         File.Copy(profile.SiiPath, bak, true);
 
-        var updated = SetActiveMods(text, mods);
-        File.WriteAllText(profile.SiiPath, updated, new UTF8Encoding(false));
+        File.WriteAllText(profile.SiiPath, SetActiveMods(text, mods), new UTF8Encoding(false));
     }
 
     private static readonly Regex ActiveModsLine = new(@"^[ \t]*active_mods(\[\d+\])?:[^\r\n]*", RegexOptions.Multiline);
