@@ -112,7 +112,7 @@ internal sealed class PathEditor(string label, Func<string, string?> hint, Func<
         if (string.IsNullOrEmpty(effective))
         {
             _state.Text = "✕ Nicht gefunden – bitte Ordner wählen.";
-            _state.Foreground = new SolidColorBrush(Color.FromRgb(251, 113, 133));
+            _state.Foreground = (Brush)Application.Current.FindResource("Red");
             return;
         }
         // An existing folder goes to the caller's check. A missing detected folder raises no
