@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace ConvoyLauncher.Core;
 
 /// <summary>
-/// The settings in American Truck Simulator's own config.cfg that convoy play needs.
+/// The settings in the chosen game's own config.cfg that convoy play needs.
 /// </summary>
 public static class GameConfig
 {

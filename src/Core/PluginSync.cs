@@ -15,12 +15,12 @@ using System.Net.Http;
 namespace ConvoyLauncher.Core;
 
 /// <summary>
-/// Installiert die Server-Plugins in den ETS2-Plugin-Ordner
-/// <c>userdata\plugin\</c>. Kontrolle läuft über Größe und SHA-256.
+/// Installiert die Server-Plugins in den Plugin-Ordner des Spiels
+/// <c>bin\win_x64\plugins\</c>. Kontrolle läuft über Größe und SHA-256.
 /// </summary>
 public class PluginSync(HttpClient http, HashCache cache)
 {
-    /// <summary>ETS2-Plugin-Ordner (<c>userdata\plugin\</c>).</summary>
+    /// <summary>Plugin-Ordner des Spiels (<c>bin\win_x64\plugins\</c>).</summary>
     public static string? Dir => Ets2Paths.PluginDir;
 
     /// <summary>
